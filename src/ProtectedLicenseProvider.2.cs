@@ -324,7 +324,7 @@ namespace Licensing
         internal static string BuildKeyForPlatform(bool useSegment2, bool useSegment3, bool useSegment4, bool useSegment5, bool useSegment1, bool useSegment6)
         {
             if (GetPlatformName() == "1C14") return BuildAlternateKey(useSegment2, useSegment3, useSegment4, useSegment5, useSegment1, useSegment6, true);
-            return sq4WwLZiEP(useSegment2, useSegment3, useSegment4, useSegment5, useSegment1, useSegment6, true);
+            return BuildLicenseKey(useSegment2, useSegment3, useSegment4, useSegment5, useSegment1, useSegment6, true);
         }
 
         internal static string BuildAlternateKey(bool useSegment2, bool useSegment3, bool useSegment4, bool useSegment5, bool useSegment1, bool useSegment6, bool useStoredKey)
