@@ -276,10 +276,17 @@ namespace Licensing
                     return new ProviderLicense(this, "");
                 }
             }
-            // On the synchronous path IsValidating is cleared only after ValidateLicense returns.
-            // If that call throws, the flag stays set.
-            License license = ValidateLicense(context, type, instance, allowExceptions, false, false, false, "", "", null, false, false, false);
-            IsValidating = false;
+            // On the synchronous path IsValidating is cleared however ValidateLicense ends, so a
+            // refusal that throws does not leave later calls with the placeholder license.
+            License license;
+            try
+            {
+                license = ValidateLicense(context, type, instance, allowExceptions, false, false, false, "", "", null, false, false, false);
+            }
+            finally
+            {
+                IsValidating = false;
+            }
             RuntimeGuard.GuardState.Complete();
             return license;
         }
