@@ -8,7 +8,7 @@ namespace Licensing
 {
     internal partial class ProtectedLicenseProvider : LicenseProvider
     {
-        private const string RecordsFileName = "Records.dat";
+        internal const string RecordsFileName = "Records.dat";
 
         /// <summary>
         /// Off until the program turns it on: while the expiry message is up, a reminder then keeps

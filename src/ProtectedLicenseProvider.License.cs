@@ -10,7 +10,7 @@ namespace Licensing
 {
     internal partial class ProtectedLicenseProvider : LicenseProvider
     {
-        private const string LicenseFileName = "License.lic";
+        internal const string LicenseFileName = "License.lic";
 
         /// <summary>
         /// The parameters after allowExceptions are passed as false, "" or null by every caller
