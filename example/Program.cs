@@ -14,7 +14,6 @@ namespace Example
         public MainForm()
         {
             LicenseManager.Validate(typeof(MainForm), this);
-            Text = "Example";
         }
     }
 
