@@ -59,7 +59,8 @@ namespace Licensing
                 {
                     global::System.Version version;
                     version = assembly.GetName().Version;
-                    return version.ToString().Replace("(unspecified)", "").Replace("0.0.0", "");
+                    // Only an unset version, 0.0.0.0, gives ""; 1.0.0.0 stays whole.
+                    return version == new global::System.Version(0, 0, 0, 0) ? "" : version.ToString().Replace("(unspecified)", "");
                 }
 
                 if (attributeType == typeof(global::System.Reflection.AssemblyName))
@@ -148,7 +149,9 @@ namespace Licensing
                         catch
                         {
                             string fallbackCodeBase;
-                            fallbackCodeBase = entryAssembly.EscapedCodeBase;
+                            // entryAssembly is null here; this code is compiled into the
+                            // program, so the executing assembly is the program's.
+                            fallbackCodeBase = global::System.Reflection.Assembly.GetExecutingAssembly().EscapedCodeBase;
                             global::System.Uri fallbackUri;
                             fallbackUri = new global::System.Uri(fallbackCodeBase);
                             if (fallbackUri.Scheme == "file")

@@ -45,6 +45,36 @@ namespace Licensing.Tests
             Assert.False(LicenseManager.IsValid(typeof(ProtectedType)));
             Assert.Equal(ProtectedLicenseProvider.BuildKeyForPlatform(true, true, true, true, true, true), ProtectedLicenseProvider.MachineId);
             Assert.Equal(ProtectedLicenseProvider.RuntimeEnvironment.AssemblyLocation.None, ProtectedLicenseProvider.RuntimeGuard.GuardState.GetCurrent().GetLocation());
+            Assert.Equal(typeof(ProtectedType).Assembly.GetName().Version.ToString(), ProtectedLicenseProvider.ProductVersion);
+        }
+
+        [Fact]
+        public void RefusedWhereNoEntryAssemblyIsKnown()
+        {
+            // A new app domain has no entry assembly, so the program's folder comes from the
+            // fallback in GetExecutablePath.
+            AppDomain domain = AppDomain.CreateDomain("Protected", null, new AppDomainSetup { ApplicationBase = Path.GetDirectoryName(typeof(ProtectedType).Assembly.Location) });
+            try
+            {
+                domain.DoCallBack(ValidateInDomain);
+                Assert.Equal(typeof(LicenseException).FullName, domain.GetData("refusal"));
+            }
+            finally
+            {
+                AppDomain.Unload(domain);
+            }
+        }
+
+        private static void ValidateInDomain()
+        {
+            try
+            {
+                LicenseManager.Validate(typeof(ProtectedType));
+            }
+            catch (Exception exception)
+            {
+                AppDomain.CurrentDomain.SetData("refusal", exception.GetType().FullName);
+            }
         }
 
         [Fact]
