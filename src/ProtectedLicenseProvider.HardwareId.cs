@@ -10,27 +10,27 @@ namespace Licensing
         // The seven sources of the hardware ID groups. The builders read the high bytes of
         // characters 1 and 5 of each, so every source is passed through SourceHash.
 
-        private static string usWLBFIjBJ()
+        private static string MachineNameSource()
         {
             return SourceHash(Environment.MachineName);
         }
 
-        private static string iTHLsqd4Kf()
+        private static string ProcessorCountSource()
         {
             return SourceHash(Environment.ProcessorCount.ToString());
         }
 
-        private static string KCML8mh3aB()
+        private static string OperatingSystemSource()
         {
             return SourceHash(Environment.OSVersion.ToString());
         }
 
-        private static string EbrLHQhFEQ()
+        private static string UserDomainSource()
         {
             return SourceHash(Environment.UserDomainName);
         }
 
-        private static string ObyLK84wsU()
+        private static string UserNameSource()
         {
             return SourceHash(Environment.UserName);
         }
@@ -38,7 +38,7 @@ namespace Licensing
         /// <summary>
         /// The physical address of the first network adapter that is not the loopback one.
         /// </summary>
-        private static string VuNLugnWat()
+        private static string NetworkAddressSource()
         {
             string address = "";
             foreach (NetworkInterface adapter in NetworkInterface.GetAllNetworkInterfaces())
@@ -55,7 +55,7 @@ namespace Licensing
         /// <summary>
         /// The root of the drive that holds the framework, the system drive.
         /// </summary>
-        private static string IBELgbhn3g()
+        private static string SystemDriveSource()
         {
             return SourceHash(Path.GetPathRoot(typeof(object).Assembly.Location));
         }

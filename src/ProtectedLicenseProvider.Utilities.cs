@@ -213,7 +213,7 @@ namespace Licensing
                 if (useSegment1)
                 {
                     byte[] segment1Bytes;
-                    segment1Bytes = System.Text.Encoding.Unicode.GetBytes(usWLBFIjBJ());
+                    segment1Bytes = System.Text.Encoding.Unicode.GetBytes(MachineNameSource());
                     // A source group is the hex of bytes 3 and 11 of the UTF-16LE encoding, the
                     // high bytes of characters 1 and 5. The string therefore needs at least 6
                     // characters, or the indexing throws IndexOutOfRangeException out of this
@@ -229,7 +229,7 @@ namespace Licensing
                 if (useSegment2)
                 {
                     byte[] segment2Bytes;
-                    segment2Bytes = System.Text.Encoding.Unicode.GetBytes(iTHLsqd4Kf());
+                    segment2Bytes = System.Text.Encoding.Unicode.GetBytes(ProcessorCountSource());
                     key += segment2Bytes[3].ToString("X2");
                     key += segment2Bytes[11].ToString("X2") + "-";
                 }
@@ -247,7 +247,7 @@ namespace Licensing
                 if (useSegment3)
                 {
                     byte[] segment3Bytes;
-                    segment3Bytes = System.Text.Encoding.Unicode.GetBytes(KCML8mh3aB());
+                    segment3Bytes = System.Text.Encoding.Unicode.GetBytes(OperatingSystemSource());
                     key += segment3Bytes[3].ToString("X2");
                     key += segment3Bytes[11].ToString("X2") + "-";
                 }
@@ -264,7 +264,7 @@ namespace Licensing
                 if (useSegment4)
                 {
                     byte[] segment4Bytes;
-                    segment4Bytes = System.Text.Encoding.Unicode.GetBytes(EbrLHQhFEQ());
+                    segment4Bytes = System.Text.Encoding.Unicode.GetBytes(UserDomainSource());
                     key += segment4Bytes[3].ToString("X2");
                     key += segment4Bytes[11].ToString("X2") + "-";
                 }
@@ -279,7 +279,7 @@ namespace Licensing
                 if (useSegment5)
                 {
                     byte[] segment5Bytes;
-                    segment5Bytes = System.Text.Encoding.Unicode.GetBytes(ObyLK84wsU());
+                    segment5Bytes = System.Text.Encoding.Unicode.GetBytes(UserNameSource());
                     key += segment5Bytes[3].ToString("X2");
                     key += segment5Bytes[11].ToString("X2") + "-";
                 }
@@ -294,7 +294,7 @@ namespace Licensing
                 if (useSegment6)
                 {
                     byte[] segment6Bytes;
-                    segment6Bytes = System.Text.Encoding.Unicode.GetBytes(IBELgbhn3g());
+                    segment6Bytes = System.Text.Encoding.Unicode.GetBytes(SystemDriveSource());
                     key += segment6Bytes[3].ToString("X2");
                     key += segment6Bytes[11].ToString("X2");
                 }
@@ -335,14 +335,14 @@ namespace Licensing
             lock (SharedLock)
             {
                 // Same layout as BuildLicenseKey, but the stored key comes from licenseEmail and
-                // the fifth group from VuNLugnWat instead of ObyLK84wsU. Everything else must stay
-                // in step between the two builders.
+                // the fifth group from NetworkAddressSource instead of UserNameSource. Everything
+                // else must stay in step between the two builders.
                 if (useStoredKey && licenseEmail != null && licenseEmail.Length >= 29) return ComposeKeySegments(licenseEmail, useSegment2, useSegment3, useSegment4, useSegment5, useSegment1, useSegment6);
                 string key = "";
                 if (useSegment1)
                 {
                     byte[] segment1Bytes;
-                    segment1Bytes = System.Text.Encoding.Unicode.GetBytes(usWLBFIjBJ());
+                    segment1Bytes = System.Text.Encoding.Unicode.GetBytes(MachineNameSource());
                     key = segment1Bytes[3].ToString("X2");
                     key += segment1Bytes[11].ToString("X2") + "-";
                 }
@@ -354,7 +354,7 @@ namespace Licensing
                 if (useSegment2)
                 {
                     byte[] segment2Bytes;
-                    segment2Bytes = System.Text.Encoding.Unicode.GetBytes(iTHLsqd4Kf());
+                    segment2Bytes = System.Text.Encoding.Unicode.GetBytes(ProcessorCountSource());
                     key += segment2Bytes[3].ToString("X2");
                     key += segment2Bytes[11].ToString("X2") + "-";
                 }
@@ -369,7 +369,7 @@ namespace Licensing
                 if (useSegment3)
                 {
                     byte[] segment3Bytes;
-                    segment3Bytes = System.Text.Encoding.Unicode.GetBytes(KCML8mh3aB());
+                    segment3Bytes = System.Text.Encoding.Unicode.GetBytes(OperatingSystemSource());
                     key += segment3Bytes[3].ToString("X2");
                     key += segment3Bytes[11].ToString("X2") + "-";
                 }
@@ -384,7 +384,7 @@ namespace Licensing
                 if (useSegment4)
                 {
                     byte[] segment4Bytes;
-                    segment4Bytes = System.Text.Encoding.Unicode.GetBytes(EbrLHQhFEQ());
+                    segment4Bytes = System.Text.Encoding.Unicode.GetBytes(UserDomainSource());
                     key += segment4Bytes[3].ToString("X2");
                     key += segment4Bytes[11].ToString("X2") + "-";
                 }
@@ -399,7 +399,7 @@ namespace Licensing
                 if (useSegment5)
                 {
                     byte[] segment5Bytes;
-                    segment5Bytes = System.Text.Encoding.Unicode.GetBytes(VuNLugnWat());
+                    segment5Bytes = System.Text.Encoding.Unicode.GetBytes(NetworkAddressSource());
                     key += segment5Bytes[3].ToString("X2");
                     key += segment5Bytes[11].ToString("X2") + "-";
                 }
@@ -414,7 +414,7 @@ namespace Licensing
                 if (useSegment6)
                 {
                     byte[] segment6Bytes;
-                    segment6Bytes = System.Text.Encoding.Unicode.GetBytes(IBELgbhn3g());
+                    segment6Bytes = System.Text.Encoding.Unicode.GetBytes(SystemDriveSource());
                     key += segment6Bytes[3].ToString("X2");
                     key += segment6Bytes[11].ToString("X2");
                 }
