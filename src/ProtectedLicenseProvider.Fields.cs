@@ -2,9 +2,9 @@ namespace Licensing
 {
     internal partial class ProtectedLicenseProvider : global::System.ComponentModel.LicenseProvider
     {
-        private static string serverUrl;
-        private static string licenseOwner;
-        private static string licenseEmail;
+        private static string executablePath;
+        private static string storedMachineKey;
+        private static string storedAlternateMachineKey;
 
         internal class AttemptCounter
         {

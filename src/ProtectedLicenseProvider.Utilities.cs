@@ -129,9 +129,9 @@ namespace Licensing
         {
             try
             {
-                // The path is worked out once and kept in serverUrl, and later calls return it. A
-                // failure returns "" without storing anything, so the next call tries again.
-                if (serverUrl == null)
+                // The path is worked out once and kept in executablePath, and later calls return
+                // it. A failure returns "" without storing anything, so the next call tries again.
+                if (executablePath == null)
                 {
                     global::System.Reflection.Assembly entryAssembly;
                     entryAssembly = global::System.Reflection.Assembly.GetEntryAssembly();
@@ -144,7 +144,7 @@ namespace Licensing
                             // handle asks for the executable of the current process.
                             global::System.Text.StringBuilder buffer = new global::System.Text.StringBuilder(0x104);
                             GetModuleFileName((global::System.IntPtr)0, buffer, buffer.Capacity);
-                            serverUrl = global::System.IO.Path.GetFullPath(buffer.ToString());
+                            executablePath = global::System.IO.Path.GetFullPath(buffer.ToString());
                         }
                         catch
                         {
@@ -156,11 +156,11 @@ namespace Licensing
                             fallbackUri = new global::System.Uri(fallbackCodeBase);
                             if (fallbackUri.Scheme == "file")
                             {
-                                serverUrl = UriToLocalPath(fallbackCodeBase);
+                                executablePath = UriToLocalPath(fallbackCodeBase);
                             }
                             else
                             {
-                                serverUrl = fallbackUri.ToString();
+                                executablePath = fallbackUri.ToString();
                             }
                         }
                     }
@@ -173,16 +173,16 @@ namespace Licensing
                         // Only file URIs become local paths; other schemes are kept as URI text.
                         if (codeBaseUri.Scheme == "file")
                         {
-                            serverUrl = UriToLocalPath(codeBase);
+                            executablePath = UriToLocalPath(codeBase);
                         }
                         else
                         {
-                            serverUrl = codeBaseUri.ToString();
+                            executablePath = codeBaseUri.ToString();
                         }
                     }
                 }
 
-                return serverUrl;
+                return executablePath;
             }
             catch
             {
@@ -208,7 +208,7 @@ namespace Licensing
                 // A stored key is used only when it has at least 29 characters, which is six
                 // four-character groups joined by five dashes. Its groups are then copied instead
                 // of read from the machine.
-                if (useStoredKey && licenseOwner != null && licenseOwner.Length >= 29) return ComposeKeySegments(licenseOwner, useSegment2, useSegment3, useSegment4, useSegment5, useSegment1, useSegment6);
+                if (useStoredKey && storedMachineKey != null && storedMachineKey.Length >= 29) return ComposeKeySegments(storedMachineKey, useSegment2, useSegment3, useSegment4, useSegment5, useSegment1, useSegment6);
                 string key = "";
                 if (useSegment1)
                 {
@@ -334,10 +334,10 @@ namespace Licensing
         {
             lock (SharedLock)
             {
-                // Same layout as BuildLicenseKey, but the stored key comes from licenseEmail and
-                // the fifth group from NetworkAddressSource instead of UserNameSource. Everything
-                // else must stay in step between the two builders.
-                if (useStoredKey && licenseEmail != null && licenseEmail.Length >= 29) return ComposeKeySegments(licenseEmail, useSegment2, useSegment3, useSegment4, useSegment5, useSegment1, useSegment6);
+                // Same layout as BuildLicenseKey, but the stored key comes from
+                // storedAlternateMachineKey and the fifth group from NetworkAddressSource instead of
+                // UserNameSource. Everything else must stay in step between the two builders.
+                if (useStoredKey && storedAlternateMachineKey != null && storedAlternateMachineKey.Length >= 29) return ComposeKeySegments(storedAlternateMachineKey, useSegment2, useSegment3, useSegment4, useSegment5, useSegment1, useSegment6);
                 string key = "";
                 if (useSegment1)
                 {
