@@ -13,52 +13,45 @@ namespace Licensing
             {
                 if (attributeType == typeof(global::System.Reflection.AssemblyCompanyAttribute))
                 {
-                    global::System.Reflection.AssemblyCompanyAttribute attribute;
                     // A missing attribute makes [0] throw IndexOutOfRangeException, which the
                     // catch below turns into "". The same holds for each branch.
-                    attribute = (global::System.Reflection.AssemblyCompanyAttribute)assembly.GetCustomAttributes(attributeType, false)[0];
+                    global::System.Reflection.AssemblyCompanyAttribute attribute = (global::System.Reflection.AssemblyCompanyAttribute)assembly.GetCustomAttributes(attributeType, false)[0];
                     return attribute.Company.ToString();
                 }
 
                 if (attributeType == typeof(global::System.Reflection.AssemblyCopyrightAttribute))
                 {
-                    global::System.Reflection.AssemblyCopyrightAttribute attribute;
-                    attribute = (global::System.Reflection.AssemblyCopyrightAttribute)assembly.GetCustomAttributes(attributeType, false)[0];
+                    global::System.Reflection.AssemblyCopyrightAttribute attribute = (global::System.Reflection.AssemblyCopyrightAttribute)assembly.GetCustomAttributes(attributeType, false)[0];
                     return attribute.Copyright.ToString();
                 }
 
                 if (attributeType == typeof(global::System.Reflection.AssemblyDescriptionAttribute))
                 {
-                    global::System.Reflection.AssemblyDescriptionAttribute attribute;
-                    attribute = (global::System.Reflection.AssemblyDescriptionAttribute)assembly.GetCustomAttributes(attributeType, false)[0];
+                    global::System.Reflection.AssemblyDescriptionAttribute attribute = (global::System.Reflection.AssemblyDescriptionAttribute)assembly.GetCustomAttributes(attributeType, false)[0];
                     return attribute.Description.ToString();
                 }
 
                 if (attributeType == typeof(global::System.Reflection.AssemblyProductAttribute))
                 {
-                    global::System.Reflection.AssemblyProductAttribute attribute;
-                    attribute = (global::System.Reflection.AssemblyProductAttribute)assembly.GetCustomAttributes(attributeType, false)[0];
+                    global::System.Reflection.AssemblyProductAttribute attribute = (global::System.Reflection.AssemblyProductAttribute)assembly.GetCustomAttributes(attributeType, false)[0];
                     return attribute.Product.ToString();
                 }
 
                 if (attributeType == typeof(global::System.Reflection.AssemblyTitleAttribute))
                 {
-                    global::System.Reflection.AssemblyTitleAttribute attribute;
-                    attribute = (global::System.Reflection.AssemblyTitleAttribute)assembly.GetCustomAttributes(attributeType, false)[0];
+                    global::System.Reflection.AssemblyTitleAttribute attribute = (global::System.Reflection.AssemblyTitleAttribute)assembly.GetCustomAttributes(attributeType, false)[0];
                     return attribute.Title.ToString();
                 }
 
                 if (attributeType == typeof(global::System.Reflection.AssemblyTrademarkAttribute))
                 {
-                    global::System.Reflection.AssemblyTrademarkAttribute attribute;
-                    attribute = (global::System.Reflection.AssemblyTrademarkAttribute)assembly.GetCustomAttributes(attributeType, false)[0];
+                    global::System.Reflection.AssemblyTrademarkAttribute attribute = (global::System.Reflection.AssemblyTrademarkAttribute)assembly.GetCustomAttributes(attributeType, false)[0];
                     return attribute.Trademark.ToString();
                 }
 
                 if (attributeType == typeof(global::System.Version))
                 {
-                    global::System.Version version;
-                    version = assembly.GetName().Version;
+                    global::System.Version version = assembly.GetName().Version;
                     // Only an unset version, 0.0.0.0, gives ""; 1.0.0.0 stays whole.
                     return version == new global::System.Version(0, 0, 0, 0) ? "" : version.ToString().Replace("(unspecified)", "");
                 }
@@ -86,8 +79,7 @@ namespace Licensing
                     // type name gets its method invoked with the message, and nothing else is
                     // shown. Any failure here, including from GetTypes, falls through to
                     // MessageBox.
-                    global::System.Type[] types;
-                    types = global::System.Reflection.Assembly.GetExecutingAssembly().GetTypes();
+                    global::System.Type[] types = global::System.Reflection.Assembly.GetExecutingAssembly().GetTypes();
                     for (int i = 0; i < types.Length; i++)
                     {
                         foreach (global::System.Object attribute in types[i].GetCustomAttributes(false))
@@ -133,8 +125,7 @@ namespace Licensing
                 // it. A failure returns "" without storing anything, so the next call tries again.
                 if (executablePath == null)
                 {
-                    global::System.Reflection.Assembly entryAssembly;
-                    entryAssembly = global::System.Reflection.Assembly.GetEntryAssembly();
+                    global::System.Reflection.Assembly entryAssembly = global::System.Reflection.Assembly.GetEntryAssembly();
                     // GetEntryAssembly is null when the process was started from unmanaged code.
                     if (entryAssembly == null)
                     {
@@ -143,17 +134,15 @@ namespace Licensing
                             // 0x104 is 260 characters, the MAX_PATH buffer size. A zero module
                             // handle asks for the executable of the current process.
                             global::System.Text.StringBuilder buffer = new global::System.Text.StringBuilder(0x104);
-                            GetModuleFileName((global::System.IntPtr)0, buffer, buffer.Capacity);
+                            GetModuleFileName(global::System.IntPtr.Zero, buffer, buffer.Capacity);
                             executablePath = global::System.IO.Path.GetFullPath(buffer.ToString());
                         }
                         catch
                         {
-                            string fallbackCodeBase;
                             // entryAssembly is null here; this code is compiled into the
                             // program, so the executing assembly is the program's.
-                            fallbackCodeBase = global::System.Reflection.Assembly.GetExecutingAssembly().EscapedCodeBase;
-                            global::System.Uri fallbackUri;
-                            fallbackUri = new global::System.Uri(fallbackCodeBase);
+                            string fallbackCodeBase = global::System.Reflection.Assembly.GetExecutingAssembly().EscapedCodeBase;
+                            global::System.Uri fallbackUri = new global::System.Uri(fallbackCodeBase);
                             if (fallbackUri.Scheme == "file")
                             {
                                 executablePath = UriToLocalPath(fallbackCodeBase);
@@ -166,10 +155,8 @@ namespace Licensing
                     }
                     else
                     {
-                        string codeBase;
-                        codeBase = entryAssembly.EscapedCodeBase;
-                        global::System.Uri codeBaseUri;
-                        codeBaseUri = new global::System.Uri(codeBase);
+                        string codeBase = entryAssembly.EscapedCodeBase;
+                        global::System.Uri codeBaseUri = new global::System.Uri(codeBase);
                         // Only file URIs become local paths; other schemes are kept as URI text.
                         if (codeBaseUri.Scheme == "file")
                         {
@@ -192,8 +179,7 @@ namespace Licensing
 
         internal static string UriToLocalPath(string uriString)
         {
-            global::System.Uri uri;
-            uri = new global::System.Uri(uriString);
+            global::System.Uri uri = new global::System.Uri(uriString);
             return uri.LocalPath + uri.Fragment;
         }
         /// <summary>
@@ -212,8 +198,7 @@ namespace Licensing
                 string key = "";
                 if (useSegment1)
                 {
-                    byte[] segment1Bytes;
-                    segment1Bytes = System.Text.Encoding.Unicode.GetBytes(MachineNameSource());
+                    byte[] segment1Bytes = System.Text.Encoding.Unicode.GetBytes(MachineNameSource());
                     // A source group is the hex of bytes 3 and 11 of the UTF-16LE encoding, the
                     // high bytes of characters 1 and 5. The string therefore needs at least 6
                     // characters, or the indexing throws IndexOutOfRangeException out of this
@@ -228,8 +213,7 @@ namespace Licensing
 
                 if (useSegment2)
                 {
-                    byte[] segment2Bytes;
-                    segment2Bytes = System.Text.Encoding.Unicode.GetBytes(ProcessorCountSource());
+                    byte[] segment2Bytes = System.Text.Encoding.Unicode.GetBytes(ProcessorCountSource());
                     key += segment2Bytes[3].ToString("X2");
                     key += segment2Bytes[11].ToString("X2") + "-";
                 }
@@ -238,16 +222,14 @@ namespace Licensing
                     // Filler is read from the UTF-16LE form of the key so far. With every flag
                     // false the key is XXXX-5800-0000-5830-0000-582D, because 'X' gives 58, '-'
                     // gives 2D, '0' gives 30 and every high byte is 00.
-                    byte[] fillBytes2;
-                    fillBytes2 = System.Text.Encoding.Unicode.GetBytes(key);
+                    byte[] fillBytes2 = System.Text.Encoding.Unicode.GetBytes(key);
                     key += fillBytes2[6].ToString("X2");
                     key += fillBytes2[7].ToString("X2") + "-";
                 }
 
                 if (useSegment3)
                 {
-                    byte[] segment3Bytes;
-                    segment3Bytes = System.Text.Encoding.Unicode.GetBytes(OperatingSystemSource());
+                    byte[] segment3Bytes = System.Text.Encoding.Unicode.GetBytes(OperatingSystemSource());
                     key += segment3Bytes[3].ToString("X2");
                     key += segment3Bytes[11].ToString("X2") + "-";
                 }
@@ -255,53 +237,46 @@ namespace Licensing
                 {
                     // By now the key holds two groups and their dashes, 10 characters or 20 bytes,
                     // so index 15 is in range.
-                    byte[] fillBytes3;
-                    fillBytes3 = System.Text.Encoding.Unicode.GetBytes(key);
+                    byte[] fillBytes3 = System.Text.Encoding.Unicode.GetBytes(key);
                     key += fillBytes3[15].ToString("X2");
                     key += fillBytes3[7].ToString("X2") + "-";
                 }
 
                 if (useSegment4)
                 {
-                    byte[] segment4Bytes;
-                    segment4Bytes = System.Text.Encoding.Unicode.GetBytes(UserDomainSource());
+                    byte[] segment4Bytes = System.Text.Encoding.Unicode.GetBytes(UserDomainSource());
                     key += segment4Bytes[3].ToString("X2");
                     key += segment4Bytes[11].ToString("X2") + "-";
                 }
                 else
                 {
-                    byte[] fillBytes4;
-                    fillBytes4 = System.Text.Encoding.Unicode.GetBytes(key);
+                    byte[] fillBytes4 = System.Text.Encoding.Unicode.GetBytes(key);
                     key += fillBytes4[2].ToString("X2");
                     key += fillBytes4[14].ToString("X2") + "-";
                 }
 
                 if (useSegment5)
                 {
-                    byte[] segment5Bytes;
-                    segment5Bytes = System.Text.Encoding.Unicode.GetBytes(UserNameSource());
+                    byte[] segment5Bytes = System.Text.Encoding.Unicode.GetBytes(UserNameSource());
                     key += segment5Bytes[3].ToString("X2");
                     key += segment5Bytes[11].ToString("X2") + "-";
                 }
                 else
                 {
-                    byte[] fillBytes5;
-                    fillBytes5 = System.Text.Encoding.Unicode.GetBytes(key);
+                    byte[] fillBytes5 = System.Text.Encoding.Unicode.GetBytes(key);
                     key += fillBytes5[1].ToString("X2");
                     key += fillBytes5[9].ToString("X2") + "-";
                 }
 
                 if (useSegment6)
                 {
-                    byte[] segment6Bytes;
-                    segment6Bytes = System.Text.Encoding.Unicode.GetBytes(SystemDriveSource());
+                    byte[] segment6Bytes = System.Text.Encoding.Unicode.GetBytes(SystemDriveSource());
                     key += segment6Bytes[3].ToString("X2");
                     key += segment6Bytes[11].ToString("X2");
                 }
                 else
                 {
-                    byte[] fillBytes6;
-                    fillBytes6 = System.Text.Encoding.Unicode.GetBytes(key);
+                    byte[] fillBytes6 = System.Text.Encoding.Unicode.GetBytes(key);
                     key += fillBytes6[6].ToString("X2");
                     key += fillBytes6[8].ToString("X2");
                 }
@@ -341,8 +316,7 @@ namespace Licensing
                 string key = "";
                 if (useSegment1)
                 {
-                    byte[] segment1Bytes;
-                    segment1Bytes = System.Text.Encoding.Unicode.GetBytes(MachineNameSource());
+                    byte[] segment1Bytes = System.Text.Encoding.Unicode.GetBytes(MachineNameSource());
                     key = segment1Bytes[3].ToString("X2");
                     key += segment1Bytes[11].ToString("X2") + "-";
                 }
@@ -353,75 +327,65 @@ namespace Licensing
 
                 if (useSegment2)
                 {
-                    byte[] segment2Bytes;
-                    segment2Bytes = System.Text.Encoding.Unicode.GetBytes(ProcessorCountSource());
+                    byte[] segment2Bytes = System.Text.Encoding.Unicode.GetBytes(ProcessorCountSource());
                     key += segment2Bytes[3].ToString("X2");
                     key += segment2Bytes[11].ToString("X2") + "-";
                 }
                 else
                 {
-                    byte[] fillBytes2;
-                    fillBytes2 = System.Text.Encoding.Unicode.GetBytes(key);
+                    byte[] fillBytes2 = System.Text.Encoding.Unicode.GetBytes(key);
                     key += fillBytes2[6].ToString("X2");
                     key += fillBytes2[7].ToString("X2") + "-";
                 }
 
                 if (useSegment3)
                 {
-                    byte[] segment3Bytes;
-                    segment3Bytes = System.Text.Encoding.Unicode.GetBytes(OperatingSystemSource());
+                    byte[] segment3Bytes = System.Text.Encoding.Unicode.GetBytes(OperatingSystemSource());
                     key += segment3Bytes[3].ToString("X2");
                     key += segment3Bytes[11].ToString("X2") + "-";
                 }
                 else
                 {
-                    byte[] fillBytes3;
-                    fillBytes3 = System.Text.Encoding.Unicode.GetBytes(key);
+                    byte[] fillBytes3 = System.Text.Encoding.Unicode.GetBytes(key);
                     key += fillBytes3[15].ToString("X2");
                     key += fillBytes3[7].ToString("X2") + "-";
                 }
 
                 if (useSegment4)
                 {
-                    byte[] segment4Bytes;
-                    segment4Bytes = System.Text.Encoding.Unicode.GetBytes(UserDomainSource());
+                    byte[] segment4Bytes = System.Text.Encoding.Unicode.GetBytes(UserDomainSource());
                     key += segment4Bytes[3].ToString("X2");
                     key += segment4Bytes[11].ToString("X2") + "-";
                 }
                 else
                 {
-                    byte[] fillBytes4;
-                    fillBytes4 = System.Text.Encoding.Unicode.GetBytes(key);
+                    byte[] fillBytes4 = System.Text.Encoding.Unicode.GetBytes(key);
                     key += fillBytes4[2].ToString("X2");
                     key += fillBytes4[14].ToString("X2") + "-";
                 }
 
                 if (useSegment5)
                 {
-                    byte[] segment5Bytes;
-                    segment5Bytes = System.Text.Encoding.Unicode.GetBytes(NetworkAddressSource());
+                    byte[] segment5Bytes = System.Text.Encoding.Unicode.GetBytes(NetworkAddressSource());
                     key += segment5Bytes[3].ToString("X2");
                     key += segment5Bytes[11].ToString("X2") + "-";
                 }
                 else
                 {
-                    byte[] fillBytes5;
-                    fillBytes5 = System.Text.Encoding.Unicode.GetBytes(key);
+                    byte[] fillBytes5 = System.Text.Encoding.Unicode.GetBytes(key);
                     key += fillBytes5[1].ToString("X2");
                     key += fillBytes5[9].ToString("X2") + "-";
                 }
 
                 if (useSegment6)
                 {
-                    byte[] segment6Bytes;
-                    segment6Bytes = System.Text.Encoding.Unicode.GetBytes(SystemDriveSource());
+                    byte[] segment6Bytes = System.Text.Encoding.Unicode.GetBytes(SystemDriveSource());
                     key += segment6Bytes[3].ToString("X2");
                     key += segment6Bytes[11].ToString("X2");
                 }
                 else
                 {
-                    byte[] fillBytes6;
-                    fillBytes6 = System.Text.Encoding.Unicode.GetBytes(key);
+                    byte[] fillBytes6 = System.Text.Encoding.Unicode.GetBytes(key);
                     key += fillBytes6[6].ToString("X2");
                     key += fillBytes6[8].ToString("X2");
                 }
@@ -455,8 +419,7 @@ namespace Licensing
             {
                 // Same filler byte indexes as the builders, so a disabled group is derived the
                 // same way whether the earlier groups were copied or read from source strings.
-                byte[] fillBytes2;
-                fillBytes2 = System.Text.Encoding.Unicode.GetBytes(key);
+                byte[] fillBytes2 = System.Text.Encoding.Unicode.GetBytes(key);
                 key += fillBytes2[6].ToString("X2");
                 key += fillBytes2[7].ToString("X2") + "-";
             }
@@ -467,8 +430,7 @@ namespace Licensing
             }
             else
             {
-                byte[] fillBytes3;
-                fillBytes3 = System.Text.Encoding.Unicode.GetBytes(key);
+                byte[] fillBytes3 = System.Text.Encoding.Unicode.GetBytes(key);
                 key += fillBytes3[15].ToString("X2");
                 key += fillBytes3[7].ToString("X2") + "-";
             }
@@ -479,8 +441,7 @@ namespace Licensing
             }
             else
             {
-                byte[] fillBytes4;
-                fillBytes4 = System.Text.Encoding.Unicode.GetBytes(key);
+                byte[] fillBytes4 = System.Text.Encoding.Unicode.GetBytes(key);
                 key += fillBytes4[2].ToString("X2");
                 key += fillBytes4[14].ToString("X2") + "-";
             }
@@ -491,8 +452,7 @@ namespace Licensing
             }
             else
             {
-                byte[] fillBytes5;
-                fillBytes5 = System.Text.Encoding.Unicode.GetBytes(key);
+                byte[] fillBytes5 = System.Text.Encoding.Unicode.GetBytes(key);
                 key += fillBytes5[1].ToString("X2");
                 key += fillBytes5[9].ToString("X2") + "-";
             }
@@ -503,8 +463,7 @@ namespace Licensing
             }
             else
             {
-                byte[] fillBytes6;
-                fillBytes6 = System.Text.Encoding.Unicode.GetBytes(key);
+                byte[] fillBytes6 = System.Text.Encoding.Unicode.GetBytes(key);
                 key += fillBytes6[6].ToString("X2");
                 key += fillBytes6[8].ToString("X2");
             }
